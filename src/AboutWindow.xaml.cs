@@ -114,7 +114,9 @@ public partial class AboutWindow : Window
             Close();
             main.CloseForUpdate();
         }
-        catch (OperationCanceledException) { return; }
+        // Only the progress window's own cancel is silent; an HttpClient timeout also throws
+        // OperationCanceledException and is reported as a failure below.
+        catch (OperationCanceledException) when (progress?.Token.IsCancellationRequested == true) { return; }
         catch
         {
             Diagnostics.Record("update_failed", "DownloadOrValidation");
