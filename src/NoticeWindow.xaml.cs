@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using System.Windows.Shell;
 
 namespace DraleNia {
     public partial class NoticeWindow : Window {
