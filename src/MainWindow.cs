@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     }
 
     internal static bool Trusted(string address) =>
-        System.Uri.TryCreate(address, UriKind.Absolute, out var u) &&
+        Uri.TryCreate(address, UriKind.Absolute, out var u) &&
         u.Scheme == Uri.UriSchemeHttps && u.IsDefaultPort && string.IsNullOrEmpty(u.UserInfo) &&
         (u.Host.Equals("portal.example", StringComparison.OrdinalIgnoreCase) ||
          u.Host.Equals("www.portal.example", StringComparison.OrdinalIgnoreCase));
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         else if (new RefreshWindow { Owner = this }.ShowDialog() == true) Browser.Reload();
     }
 
-    private void HomeClick(object sender, System.Windows.RoutedEventArgs e) => Navigate(Home);
+    private void HomeClick(object sender, RoutedEventArgs e) => Navigate(Home);
     private void GoBack()
     {
         if (!Browser.CanGoBack) return;
@@ -337,16 +337,16 @@ public partial class MainWindow : Window
         try { Browser.GoBack(); }
         catch { backPending = false; throw; }
     }
-    private void BackClick(object sender, System.Windows.RoutedEventArgs e) => GoBack();
-    private void RefreshClick(object sender, System.Windows.RoutedEventArgs e) => Refresh();
-    private async void RetryClick(object sender, System.Windows.RoutedEventArgs e)
+    private void BackClick(object sender, RoutedEventArgs e) => GoBack();
+    private void RefreshClick(object sender, RoutedEventArgs e) => Refresh();
+    private async void RetryClick(object sender, RoutedEventArgs e)
     { if (Browser.CoreWebView2 == null) await InitializeAsync(); else Navigate(retryUrl); }
-    private void RuntimeClick(object sender, System.Windows.RoutedEventArgs e) => OpenExternal("https://developer.microsoft.com/microsoft-edge/webview2/");
-    private void DownloadsClick(object sender, System.Windows.RoutedEventArgs e) { if (Browser.CoreWebView2 != null) Browser.CoreWebView2.OpenDefaultDownloadDialog(); }
-    private void WalletClick(object sender, System.Windows.RoutedEventArgs e)
+    private void RuntimeClick(object sender, RoutedEventArgs e) => OpenExternal("https://developer.microsoft.com/microsoft-edge/webview2/");
+    private void DownloadsClick(object sender, RoutedEventArgs e) { if (Browser.CoreWebView2 != null) Browser.CoreWebView2.OpenDefaultDownloadDialog(); }
+    private void WalletClick(object sender, RoutedEventArgs e)
     { paymentActive = false; Navigate("https://portal.example/wallet"); }
-    private void AboutClick(object sender, System.Windows.RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
-    private void HelpClick(object sender, System.Windows.RoutedEventArgs e) => ShowHelp();
+    private void AboutClick(object sender, RoutedEventArgs e) => new AboutWindow { Owner = this }.ShowDialog();
+    private void HelpClick(object sender, RoutedEventArgs e) => ShowHelp();
     private void ShowHelp() => MessageBox.Show(this, "F1: راهنما\nCtrl+R یا F5: تازه‌سازی\nAlt+Left: بازگشت\nEnter: ارسال پیام\nShift+Enter: خط جدید", "راهنمای میانبرها", MessageBoxButton.OK, MessageBoxImage.Information);
 
     internal async Task<bool> CanInstallUpdateAsync()
