@@ -28,7 +28,7 @@ public partial class AboutWindow : Window
     internal static bool DownloadAllowed(string link)
     {
         return Uri.TryCreate(link, UriKind.Absolute, out var uri)
-               && uri.Scheme == "https"
+               && uri.Scheme == Uri.UriSchemeHttps
                && uri.IsDefaultPort
                && string.IsNullOrEmpty(uri.UserInfo)
                && (MainWindow.Trusted(link) || uri.Host.Equals("dl.app.example", StringComparison.OrdinalIgnoreCase));
